@@ -27,5 +27,6 @@ namespace TicketPrinterAgent.Models
         public string AgentToken { get; set; } = string.Empty;
         public bool RequireAgentToken { get; set; } = true;
         public string OnlineLicenseKey { get; set; } = string.Empty;
+        public string OnlineLicenseApiUrl { get; set; } = "https://licenses.example/licencias/api";
     }
 }

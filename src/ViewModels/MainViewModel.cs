@@ -525,7 +525,7 @@ public class MainViewModel : BaseViewModel
     /// </summary>
     public bool IsLocalLicenseDeleteVisible => _licenseExists && !IsOnlineLicenseActive;
 
-    public string OnlineLicenseApiUrl => "https://licenses.example/licencias/api";
+    public string OnlineLicenseApiUrl => Config.OnlineLicenseApiUrl;
 
     /// <summary>
     /// Not license-gated. Besides saving, it refreshes the button states, because
@@ -1617,8 +1617,8 @@ public class MainViewModel : BaseViewModel
         {
             await _licenseService.InstallDevelopmentLicenseAsync(
                 customerName: "Developer",
-                email: "developer@test.local",
-                days: 30);
+                customerEmail: "developer@test.local",
+                validDays: 30);
 
             await ValidateLicenseAsync();
 
@@ -1674,8 +1674,8 @@ public class MainViewModel : BaseViewModel
         {
             await _licenseService.InstallCommercialTestLicenseAsync(
                 customerName: "Cliente Comercial Demo",
-                email: "cliente@demo.local",
-                days: 365);
+                customerEmail: "cliente@demo.local",
+                validDays: 365);
 
             await ValidateLicenseAsync();
 

@@ -1,0 +1,26 @@
+/*
+ * An ICommand that runs the given action; it can always execute.
+ */
+using System.Windows.Input;
+
+namespace TicketPrinterAgent.Helpers;
+
+public class RelayCommand : ICommand
+{
+    private readonly Action<object?> _execute;
+
+    public RelayCommand(Action<object?> execute)
+    {
+        _execute = execute;
+    }
+
+    public event EventHandler? CanExecuteChanged
+    {
+        add { }
+        remove { }
+    }
+
+    public bool CanExecute(object? parameter) => true;
+
+    public void Execute(object? parameter) => _execute(parameter);
+}
