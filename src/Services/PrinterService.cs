@@ -37,7 +37,7 @@ public class PrinterService
         // Waits synchronously for validation; the result goes to the renderer with the ticket.
         var licenseResult = _licenseService.ValidateAsync().GetAwaiter().GetResult();
 
-        var document = new PrintDocument();
+        using var document = new PrintDocument();
 
         var availablePrinters = PrinterSettings.InstalledPrinters.Cast<string>().ToList();
 
