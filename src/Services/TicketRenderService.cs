@@ -69,9 +69,9 @@ namespace TicketPrinterAgent.Services
 
             if (!centerForPdf)
             {
-                // Both branches subtract 24, so printer output spans 278 px on 80mm paper and 196
-                // px on 58mm paper, starting at x = 4.
-                width -= mm58 ? 24 : 24;
+                // Printer output spans 278 px on 80mm paper and 196 px on 58mm paper, starting at
+                // x = 4.
+                width -= 24;
             }
 
             // The fonts and the pen are disposed when the method returns. Their sizes step down
@@ -610,7 +610,7 @@ namespace TicketPrinterAgent.Services
         }
 
         // ==========================
-        // HELPERS EXISTENTES
+        // HELPERS
         // ==========================
 
         private bool IsKitchenTicket(TicketRequest ticket)
